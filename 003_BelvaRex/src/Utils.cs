@@ -13,7 +13,7 @@ namespace BelvaRex
 {
     class Utils
     {
-        private static string LATEST_PLUGIN_VERSION_URL = "https://api.vendor.example/api/version/plugin";
+        private static string LATEST_PLUGIN_VERSION_URL = (Environment.GetEnvironmentVariable("CALVILOR_API") ?? "https://api.vendor.example") + "/api/version/plugin";
         public static JavaScriptSerializer serializer = new JavaScriptSerializer();
 
         /// <summary>
@@ -100,6 +100,7 @@ namespace BelvaRex
                 if(result.success && result.data!=null)
                 {
                     needUpgrade = true;
+                    Directory.CreateDirectory(CalvilorPath.PluginTmpDir);
                     DownloadFile(result.data.url, CalvilorPath.TmpExeZipPath);
                 }
             }
@@ -147,6 +148,7 @@ namespace BelvaRex
                 var result = GetLatestPlugin(22);
                 if (result.success && result.data != null)
                 {
+                    Directory.CreateDirectory(CalvilorPath.PluginTmpDir);
                     DownloadFile(result.data.url, CalvilorPath.TmpSrcZipPath);
                     needUpgrade = true;
                 }
