@@ -14,6 +14,10 @@ namespace BelvaRex
         /// 插件临时储存目录
         /// </summary>
         public static string PluginTmpDir => Path.Combine(AppDataDir, plugin_dir, tmp_dir);
+        /// <summary>
+        /// 模型解析数据目录
+        /// </summary>
+        public static string ModelDataDir => Path.Combine(AppDataDir, plugin_dir, "model");
 
         /// <summary>
         /// 插件临时Zip路径
@@ -42,6 +46,7 @@ namespace BelvaRex
         /// </summary>
         public static string LibDir => Path.Combine(CalvilorBundleDir, "lib");
         public static string HelperDir => Path.Combine(CalvilorBundleDir, "helper");
+        public static string CalvilorSuExportExePath => Path.Combine(HelperDir, "CalvilorSuExport.exe");
         /// <summary>
         /// SketchUp插件所在文件夹路径
         /// </summary>

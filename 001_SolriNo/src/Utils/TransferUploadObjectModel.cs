@@ -1,5 +1,7 @@
 using COSXML;
 using COSXML.Auth;
+using BrareTec.Utils;
+using BelvaRex;
 using COSXML.Model.Object;
 using System;
 using System.IO;
@@ -16,7 +18,7 @@ namespace SolriNo.Utils
         private CosXml _cos_xml;
         public TransferUploadObjectModel()
         {
-            _cos_xml = init(CosTmpKeyType.Data);
+            _cos_xml = init(BrareTec.Utils.CosTmpKeyType.Data);
         }
         public async Task TransferUploadFile(string src_path, string cos_path)
         {
@@ -79,7 +81,7 @@ namespace SolriNo.Utils
             {
                 // Registration runs only after the data upload succeeds, so the backend never
                 // learns of a model whose data is absent.
-                Result<Entity.ExportModelVo> model_info=HttpHelper.UploadModel(model_id,model_name);
+                Result<BrareTec.Entity.ExportModelVo> model_info=HttpHelper.UploadModel(model_id,model_name);
                 if (model_info.success&&model_info.data.modelVersion.HasValue)
                 {
                     // The model_info file must sit in the same folder as the data file; its saved

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using CALVILOR;
 using System.Web.Script.Serialization;
 using BrareTec.Utils;
+using BelvaRex;
 
 namespace BrareTec.Entity
 {
@@ -397,7 +398,7 @@ namespace BrareTec.Entity
         public int depth;
     }
 
-    class ResourceEntity
+    class Resource
     {
         private string id;
         private string fileUrl;

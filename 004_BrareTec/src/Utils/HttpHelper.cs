@@ -1,3 +1,4 @@
+using BelvaRex;
 using BrareTec.Entity;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,7 @@
+namespace BrareTec.Utils
+{
+    class AKException : System.Exception
+    {
+        public AKException(string message) : base(message) { }
+    }
+}
