@@ -1,14 +1,19 @@
-// Stand-in for the vendor's server (CALVILOR_API), which cannot be had here: it answers the updater's
-// version paths from FOLDER/plugins.json and serves the files it names at /files/.
-// Start: mono CalvilorServer.exe PORT FOLDER
+// Stand-in for the vendor's server (CALVILOR_API), which cannot be had here. It answers the updater's
+// version paths from FOLDER/plugins.json and serves FOLDER's files at /files/. For the executor it hands out
+// temporary COS keys, keeps models and drawings in memory, and on the web socket of a drawing's ticket writes
+// FOLDER/drawings/<drawId>.bin (what it was asked, since the real drawing engine cannot be had here), also to
+// <prefix>/<uid>/<model>/<drawId>/output.bin when a local-data prefix is given.
+// Start: mono CalvilorServer.exe PORT FOLDER [LOCAL_DATA_PREFIX]
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using WebSocketSharp;
 using WebSocketSharp.Server;
 
 namespace CalvilorServer
@@ -16,13 +21,31 @@ namespace CalvilorServer
     class Program
     {
         static string _folder;
+        static string _local_data;
+        static readonly Dictionary<string, Model> _models = new Dictionary<string, Model>();
+        static readonly Dictionary<string, Drawing> _drawings = new Dictionary<string, Drawing>();
         static readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
 
         static void Main(string[] args)
         {
             _folder = args[1];
+            _local_data = args.Length > 2 ? args[2] : null;
             var server = new HttpServer(IPAddress.Loopback, int.Parse(args[0]));
-            server.OnGet += (sender, e) => { try { Handle(e); } catch (Exception ex) { Console.WriteLine(ex); } };
+            EventHandler<HttpRequestEventArgs> handler = (sender, e) =>
+            {
+                try
+                {
+                    lock (_models) Handle(e);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                    e.Response.StatusCode = 500;
+                }
+            };
+            server.OnGet += handler;
+            server.OnPost += handler;
+            server.AddWebSocketService<Export>("/ws/export");
             server.Start();
             Console.WriteLine("CalvilorServer listening on " + args[0]);
             Thread.Sleep(Timeout.Infinite);
@@ -72,9 +95,128 @@ namespace CalvilorServer
                     updateContent = plugin.updateContent,
                 });
             }
+            else if (string.IsNullOrEmpty(e.Request.Headers["token"]))
+            {
+                Answer(e, null, false, 401, "未登录或登录信息已过期");
+            }
+            else if (path == "/api/cos/tmpkey/data" || path == "/api/cos/tmpkey/resource")
+            {
+                Answer(e, new
+                {
+                    tmpSecretId = Guid.NewGuid().ToString("N"),
+                    tmpSecretKey = Guid.NewGuid().ToString("N"),
+                    sessionToken = Guid.NewGuid().ToString("N"),
+                    expiredTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1800,
+                });
+            }
+            else if (path == "/api/export/model" && e.Request.HttpMethod == "POST")
+            {
+                var asked = _serializer.Deserialize<Dictionary<string, object>>(new StreamReader(e.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                var model_id = (string)asked["id"];
+                if (!_models.TryGetValue(model_id, out var model))
+                    _models[model_id] = model = new Model { id = model_id };
+                model.alias = asked["alias"] as string;
+                model.modelVersion++;
+                model.exist3d = true;
+                Answer(e, model);
+            }
+            else if (path == "/api/export/model/config")
+            {
+                var parts = ReadParts(e);
+                var model_id = parts.TryGetValue("modelId", out var id) ? Encoding.UTF8.GetString(id.Item2) : null;
+                if (model_id == null || !_models.ContainsKey(model_id))
+                {
+                    Answer(e, null, false, 404, "模型不存在");
+                    return;
+                }
+                var dir = Path.Combine(_folder, "models", model_id);
+                Directory.CreateDirectory(dir);
+                foreach (var part in parts.Values.Where(p => p.Item1 != null))
+                    File.WriteAllBytes(Path.Combine(dir, part.Item1), part.Item2);
+                Answer(e, null);
+            }
+            else if (path == "/api/export/drawing")
+            {
+                var parts = ReadParts(e);
+                var asked = Encoding.UTF8.GetString(parts["drawing"].Item2);
+                var drawing = _serializer.Deserialize<Drawing>(asked);
+                if (drawing.modelId == null || !_models.ContainsKey(drawing.modelId))
+                {
+                    Answer(e, null, false, 404, "模型不存在");
+                    return;
+                }
+                drawing.ticket = Guid.NewGuid().ToString("N");
+                drawing.asked = asked + "\n" + (parts.TryGetValue("plan", out var plan) ? Encoding.UTF8.GetString(plan.Item2) : "")
+                    + "\n" + (parts.TryGetValue("section", out var section) ? section.Item2.Length : 0);
+                _drawings[drawing.id] = drawing;
+                Answer(e, drawing.ticket);
+            }
+            else if (path.StartsWith("/api/export/drawing/"))
+            {
+                var draw_id = path.Substring("/api/export/drawing/".Length);
+                if (!_drawings.TryGetValue(draw_id, out var drawing))
+                    Answer(e, null, false, 404, "绘图不存在");
+                else if (!drawing.ready)
+                    Answer(e, null, false, 2001, "绘图尚未完成");
+                else
+                    Answer(e, base_url + "/files/drawings/" + draw_id + ".bin");
+            }
+            else if (path.StartsWith("/api/export/model/"))
+            {
+                if (_models.TryGetValue(path.Substring("/api/export/model/".Length), out var model))
+                    Answer(e, model);
+                else
+                    Answer(e, null, false, 404, "模型不存在");
+            }
             else
             {
                 e.Response.StatusCode = 404;
+            }
+        }
+
+        /// <summary>
+        /// The multipart body's parts by name: the file name, if any, and the bytes.
+        /// </summary>
+        static Dictionary<string, Tuple<string, byte[]>> ReadParts(HttpRequestEventArgs e)
+        {
+            var content = new StreamContent(e.Request.InputStream);
+            content.Headers.TryAddWithoutValidation("Content-Type", e.Request.ContentType);
+            return content.ReadAsMultipartAsync().Result.Contents.ToDictionary(
+                part => part.Headers.ContentDisposition.Name.Trim('"'),
+                part => Tuple.Create(part.Headers.ContentDisposition.FileName?.Trim('"'), part.ReadAsByteArrayAsync().Result));
+        }
+
+        /// <summary>
+        /// Draws what the ticket's drawing asked for: progress text, the output written, then the socket closed.
+        /// </summary>
+        class Export : WebSocketBehavior
+        {
+            protected override void OnOpen()
+            {
+                Drawing drawing;
+                lock (_models)
+                    drawing = _drawings.Values.FirstOrDefault(d => d.ticket == Context.QueryString["ticket"]);
+                if (drawing == null)
+                {
+                    Sessions.CloseSession(ID, CloseStatusCode.PolicyViolation, "ticket无效");
+                    return;
+                }
+                Send("绘图开始: " + drawing.id);
+                var output = Encoding.UTF8.GetBytes(drawing.asked);
+                Directory.CreateDirectory(Path.Combine(_folder, "drawings"));
+                File.WriteAllBytes(Path.Combine(_folder, "drawings", drawing.id + ".bin"), output);
+                if (_local_data != null && Directory.Exists(_local_data))
+                {
+                    foreach (var model_dir in Directory.GetDirectories(_local_data).Select(uid => Path.Combine(uid, drawing.modelId)).Where(Directory.Exists))
+                    {
+                        Directory.CreateDirectory(Path.Combine(model_dir, drawing.id));
+                        File.WriteAllBytes(Path.Combine(model_dir, drawing.id, "output.bin"), output);
+                    }
+                }
+                Send("绘图完成: " + drawing.id);
+                lock (_models)
+                    drawing.ready = true;
+                Sessions.CloseSession(ID);
             }
         }
 
@@ -107,6 +249,23 @@ namespace CalvilorServer
             }
             return 0;
         }
+    }
+
+    class Model
+    {
+        public string id;
+        public string alias;
+        public int modelVersion;
+        public bool exist3d;
+    }
+
+    class Drawing
+    {
+        public string id;
+        public string modelId;
+        public string ticket;
+        public string asked;
+        public bool ready;
     }
 
     class Plugin
