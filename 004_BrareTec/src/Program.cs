@@ -7,17 +7,19 @@ namespace BrareTec
 {
     class Program
     {
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
+            int exit_code = 1;
             try
             {
-                return Run(args) ? 0 : 1;
+                exit_code = Run(args) ? 0 : 1;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.GetBaseException().Message);
-                return 1;
             }
+            // Exit does not wait for the web socket's pool threads, which Mono can keep for up to a minute.
+            Environment.Exit(exit_code);
         }
 
         /// <summary>

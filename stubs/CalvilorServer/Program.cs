@@ -198,7 +198,7 @@ namespace CalvilorServer
                     drawing = _drawings.Values.FirstOrDefault(d => d.ticket == Context.QueryString["ticket"]);
                 if (drawing == null)
                 {
-                    Sessions.CloseSession(ID, CloseStatusCode.PolicyViolation, "ticket无效");
+                    Context.WebSocket.Close(CloseStatusCode.PolicyViolation, "ticket无效");
                     return;
                 }
                 Send("绘图开始: " + drawing.id);
@@ -216,7 +216,9 @@ namespace CalvilorServer
                 Send("绘图完成: " + drawing.id);
                 lock (_models)
                     drawing.ready = true;
-                Sessions.CloseSession(ID);
+                // The client handles messages apart from the close, so it gets a moment to print them first.
+                Thread.Sleep(100);
+                Context.WebSocket.Close();
             }
         }
 
