@@ -15,7 +15,10 @@ namespace Tests
             return dir;
         }
 
-        public static (int code, string output) Run(string exe, string cwd, IDictionary<string, string> env, params string[] args)
+        public static (int code, string output) Run(string exe, string cwd, IDictionary<string, string> env, params string[] args) => Run(exe, cwd, env, -1, args);
+
+        /// <summary>Kills the program when it has not ended within limit_ms.</summary>
+        public static (int code, string output) Run(string exe, string cwd, IDictionary<string, string> env, int limit_ms, params string[] args)
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + string.Join(" ", args))
             {
@@ -31,9 +34,11 @@ namespace Tests
             {
                 p.StandardInput.Close();
                 var err = p.StandardError.ReadToEndAsync();
-                var output = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(limit_ms))
+                    p.Kill();
                 p.WaitForExit();
-                return (p.ExitCode, output + err.Result);
+                return (p.ExitCode, output.Result + err.Result);
             }
         }
     }

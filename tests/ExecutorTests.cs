@@ -58,6 +58,31 @@ namespace Tests
         }
 
         [Fact]
+        public void ParseUploadsAChangedModelOnceTheDialogIsAnsweredYes()
+        {
+            Run("parse", _model);
+            File.WriteAllText(_model, "model v2");
+            File.SetLastWriteTime(_model, DateTime.Now.AddMinutes(1));
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+            Process yes = null;
+            try
+            {
+                _env["DISPLAY"] = ":" + xvfb.StandardOutput.ReadLine();
+                var click = new ProcessStartInfo("xdotool", "search --sync --name ^Yes$ mousemove --window %1 10 10 click 1") { UseShellExecute = false };
+                click.EnvironmentVariables["DISPLAY"] = _env["DISPLAY"];
+                yes = Process.Start(click);
+                Assert.Equal(0, Exe.Run("BrareTec.exe", _root, _env, 30000, "parse", _model).code);
+                Assert.Equal("model v2", File.ReadAllText(Cos(ModelInfo(DataDir).ModelId, "data3d.bin")));
+            }
+            finally
+            {
+                if (yes != null && !yes.HasExited)
+                    yes.Kill();
+                xvfb.Kill();
+            }
+        }
+
+        [Fact]
         public void LocalParseCopiesTheDataUnderThePrefix()
         {
             _env["CALVILOR_LOCAL_EXECUTE"] = "true";

@@ -2,6 +2,7 @@ using BrareTec.Entity;
 using BrareTec.Utils;
 using System;
 using System.IO;
+using System.Threading;
 
 namespace BrareTec
 {
@@ -32,6 +33,8 @@ namespace BrareTec
             {
                 case "parse" when args.Length == 2:
                     var parser = new CalvilorModelParser(args[1]);
+                    // A MessageBox leaves its Windows Forms context on this thread, and ParseUpload's Wait would block the awaits posted to it.
+                    SynchronizationContext.SetSynchronizationContext(null);
                     parser.ParseUpload();
                     Console.WriteLine(parser.OutputFolder);
                     return true;
