@@ -103,6 +103,11 @@ namespace Tests
             Assert.Equal("model v1", File.ReadAllText(Path.Combine(DataDir, "data3d.bin")));
             Assert.Equal(File.GetLastWriteTime(_model), ModelInfo(DataDir).ModifyTime);
             Assert.False(Directory.Exists(Path.Combine(_root, "tmp/cos")));
+
+            var time = File.GetLastWriteTime(_model);
+            File.Delete(_model);
+            Assert.Equal(1, Run("guide", _model).code);
+            Assert.Equal(time, ModelInfo(DataDir).ModifyTime);
         }
 
         [Fact]
@@ -133,6 +138,12 @@ namespace Tests
             Assert.Equal("model v2", File.ReadAllText(Cos(info.ModelId, "data3d.bin")));
             Assert.Equal(2, info.versionDB);
             Assert.True(File.Exists(Path.Combine(DataDir, "out_plan.bin")));
+
+            File.Delete(_model);
+            var (code, output) = Run("plan", DataDir, "Fcd2D3DData", "1200", "3000");
+            Assert.Equal(1, code);
+            Assert.Contains("模型解析失败", output);
+            Assert.Equal(2, ModelInfo(DataDir).versionDB);
         }
 
         [Fact]

@@ -15,10 +15,10 @@ namespace BrareTec.Entity
     class CalvilorExportDrawer
     {
         /// <summary>
-        /// Static, so it is shared by every instance. It is set by the socket's OnClose, and
-        /// startWebSocket waits on it.
+        /// One per instance. It is set by the socket's OnClose, and startWebSocket resets it
+        /// before connecting and then waits on it.
         /// </summary>
-        private static readonly ManualResetEvent _exit_event = new ManualResetEvent(false);
+        private readonly ManualResetEvent _exit_event = new ManualResetEvent(false);
         private string _data_dir;
         private int _draw_type;
         private string _model_id;
@@ -78,6 +78,7 @@ namespace BrareTec.Entity
                 {
                     _exit_event.Set();
                 };
+                _exit_event.Reset();
                 ws.Connect();
                 _exit_event.WaitOne();
             }

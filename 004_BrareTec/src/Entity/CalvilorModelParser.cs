@@ -170,7 +170,7 @@ namespace BrareTec.Entity
             Task animationTask = showLoadingAnimationAsync(cancellationTokenSource.Token);
 
             // WaitForExit blocks, so it runs on a pool thread while the animation loop keeps
-            // drawing. The exit code is not inspected, so a failing exporter still ends with 100%.
+            // drawing. A failing exporter's exit code stops the parse before the 100% bar.
             await Task.Run(() =>
             {
                 p.WaitForExit();
@@ -179,6 +179,12 @@ namespace BrareTec.Entity
             // bar overwrites the same console line.
             cancellationTokenSource.Cancel();
             await animationTask;
+            int exit_code = p.ExitCode;
+            p.Dispose();
+            if (exit_code != 0)
+            {
+                throw new AKException($"\n\r模型解析失败，退出码：{exit_code}");
+            }
             // 固定最大进度条已经满了
             Console.Write("\r[" + new string('#', 80) + "]  100%");
             
@@ -257,6 +263,12 @@ namespace BrareTec.Entity
             });
             cancellationTokenSource.Cancel();
             await animationTask;
+            int exit_code = p.ExitCode;
+            p.Dispose();
+            if (exit_code != 0)
+            {
+                throw new AKException($"\n\r导出数据失败，退出码：{exit_code}");
+            }
             // 固定最大进度条已经满了
             Console.Write("\r[" + new string('#', 80) + "]  100%");
 

@@ -100,7 +100,7 @@ namespace BrareTec.Utils
                 request = WebRequest.Create(url) as HttpWebRequest;
             }
             request.Method = "POST";
-            request.ContentType = "application/json";
+            request.ContentType = "application/x-www-form-urlencoded";
 
             if (cookies != null)
             {
@@ -127,8 +127,8 @@ namespace BrareTec.Utils
                         i++;
                     }
                 }
-                // ASCII encoding sends any non-ASCII character in a key or value as '?'.
-                byte[] data = Encoding.ASCII.GetBytes(buffer.ToString());
+                // UTF-8, so non-ASCII characters in a key or value arrive intact.
+                byte[] data = Encoding.UTF8.GetBytes(buffer.ToString());
                 using (Stream stream = request.GetRequestStream())
                 {
                     stream.Write(data, 0, data.Length);
@@ -297,7 +297,7 @@ namespace BrareTec.Utils
         /// </summary>
         public static void DownloadFile(string url, string fileName)
         {
-            WebResponse response = ((HttpWebRequest)WebRequest.Create(url)).GetResponse();
+            using WebResponse response = ((HttpWebRequest)WebRequest.Create(url)).GetResponse();
 
             if (!response.ContentType.ToLower().StartsWith("text/"))
             {
@@ -384,6 +384,7 @@ namespace BrareTec.Utils
             {
                 wresp = httpReq.GetResponse();
                 reCodeString = new StreamReader(wresp.GetResponseStream()).ReadToEnd();
+                wresp.Close();
             }
             catch (Exception ex)
             {
@@ -487,14 +488,14 @@ namespace BrareTec.Utils
         public static bool UploadModelConfigs(string data_dir, string model_id)
         {
             string local_model_path = CalvilorConfig.LocalDataPrefix + CalvilorConfig.UserId + "/" + model_id + "/";
-            var client = new System.Net.Http.HttpClient();
+            using var client = new System.Net.Http.HttpClient();
             // The value is in seconds. 10000 s is about 2 h 47 min, unlike the 10000 ms (10 s)
             // used by the other requests here.
             client.Timeout = TimeSpan.FromSeconds(10000);
             client.DefaultRequestHeaders.Add("token", getToken());
-            var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,
+            using var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,
                 CalvilorUrl.MODEL_CONFIG_UPLOAD_URL);
-            var multipartFormDataContent = new System.Net.Http.MultipartFormDataContent();
+            using var multipartFormDataContent = new System.Net.Http.MultipartFormDataContent();
             bool has_upload_content = false;
             // data_dir is concatenated, not combined, so it must end with a path separator. "C:\d"
             // would look for "C:\dcpp_config.bin".
@@ -566,6 +567,7 @@ namespace BrareTec.Utils
             // not parsed.
             var task_req = client.SendAsync(req);
             task_req.Wait();
+            using var response = task_req.Result;
             if (task_req.Result.IsSuccessStatusCode)
             {
                 var task = task_req.Result.Content.ReadAsStringAsync();
