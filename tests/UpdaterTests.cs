@@ -58,11 +58,14 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingSectionIsReported()
+        public void MissingOrUnversionedSectionIsReported()
         {
             Offer("1.3.0");
             Assert.Contains("未能找到插件程序", Run());
             Assert.False(File.Exists(Path.Combine(Lib, "Section.dll")));
+
+            File.WriteAllText(Path.Combine(Lib, "Section.dll"), "no version");
+            Assert.Contains("输入任意按键退出", Run());
         }
 
         [Fact]

@@ -118,7 +118,7 @@ namespace BelvaRex
                     return true;
                 }
                 int result_code = CheckExeUpgrade(local_version);
-                needUpgrade = result_code > 0;
+                needUpgrade = result_code == 1;
             }
 
             if (needUpgrade)
@@ -139,7 +139,7 @@ namespace BelvaRex
                 if(version!=null)
                 {
                     eom= false;
-                    needUpgrade = CheckSrcUpgrade(version) > 0;
+                    needUpgrade = CheckSrcUpgrade(version) == 1;
                 }
             }
 
@@ -307,7 +307,7 @@ namespace BelvaRex
             {
                 Console.WriteLine(e.ToString());
                 Console.WriteLine("程序提前终止");
-                return null;
+                throw;
             }
         }
 
@@ -322,7 +322,7 @@ namespace BelvaRex
             try
             {
                 // 打开Zip文件并读取其中的所有条目
-                var archive = ZipFile.OpenRead(zip_path);
+                using var archive = ZipFile.OpenRead(zip_path);
                 var baseDir = Path.GetFullPath(extract_dir);
                 if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
@@ -411,7 +411,7 @@ namespace BelvaRex
         public static void DownloadFile(string url, string fileName)
         {
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-            var respons = httpWebRequest.GetResponse();
+            using var respons = httpWebRequest.GetResponse();
             if (!respons.ContentType.ToLower().StartsWith("text/"))
             {
                 var buffer = new byte[1024];
@@ -429,6 +429,10 @@ namespace BelvaRex
                         } while (l > 0);
                     }
                 }
+            }
+            else
+            {
+                throw new WebException("下载失败：" + url);
             }
         }
 

@@ -293,7 +293,7 @@ namespace BrareTec.Utils
 
         /// <summary>
         /// Only non-text responses are saved. A Content-Type beginning with "text/" leaves no file
-        /// and raises no error. An existing file at fileName is overwritten.
+        /// and throws WebException. An existing file at fileName is overwritten.
         /// </summary>
         public static void DownloadFile(string url, string fileName)
         {
@@ -318,6 +318,10 @@ namespace BrareTec.Utils
                         while (l > 0);
                     }
                 }
+            }
+            else
+            {
+                throw new WebException("下载失败：" + url);
             }
         }
         #region 自定义WEB请求发送对象
