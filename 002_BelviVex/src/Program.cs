@@ -92,9 +92,9 @@ namespace BelviVex
             }
             try
             {
-                // The archive opened here is never disposed, so the zip file handle stays open
-                // until the process exits.
-                foreach (ZipArchiveEntry entry in ZipFile.OpenRead(zip_path).Entries)
+                // The archive is disposed when the extraction ends or fails, closing the zip file.
+                using var archive = ZipFile.OpenRead(zip_path);
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     // Entry names are joined to extract_dir as they stand, so a name containing
                     // ".." would resolve outside extract_dir.
